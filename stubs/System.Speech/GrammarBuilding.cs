@@ -143,12 +143,12 @@ namespace System.Speech.Recognition {
         }
 
         /// <summary>Reads what Write wrote, and throws FormatException for anything else.</summary>
-        internal static GrammarNode Read(string path, out CultureInfo culture) {
+        internal static GrammarNode Read(string path) {
             using (BinaryReader reader = new BinaryReader(File.OpenRead(path), new UTF8Encoding(false))) {
                 try {
                     if (reader.ReadString() != Header) throw new FormatException(path + " is no compiled grammar.");
-                    string name = reader.ReadString();
-                    culture = name.Length == 0 ? null : CultureInfo.GetCultureInfo(name);
+                    // The culture it was built for, as an SRGS document names its language.
+                    reader.ReadString();
                     GrammarNode root = Read(reader);
                     if (reader.BaseStream.Position != reader.BaseStream.Length) throw new FormatException(path + " goes on after its grammar.");
                     return root;

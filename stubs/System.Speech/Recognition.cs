@@ -35,8 +35,7 @@ namespace System.Speech.Recognition {
         }
 
         public Grammar(string path) {
-            CultureInfo culture;
-            Root = GrammarNode.Read(path, out culture);
+            Root = GrammarNode.Read(path);
         }
 
         public string Name { get; set; }
@@ -66,7 +65,9 @@ namespace System.Speech.Recognition {
         public bool InitialSilenceTimeout { get; private set; }
 
         /// <summary>Never set: pocketsphinx tells no noise from speech.</summary>
-        public bool BabbleTimeout { get; private set; }
+        public bool BabbleTimeout {
+            get { return false; }
+        }
 
         public bool InputStreamEnded { get; private set; }
     }
