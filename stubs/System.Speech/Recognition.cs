@@ -236,7 +236,10 @@ namespace System.Speech.Recognition {
 
         private RecognizeCompletedEventArgs FromWave() {
             RecognitionResult result = Decode(wave);
-            if (result != null) return new RecognizeCompletedEventArgs(result, false, false, null);
+            if (result != null) {
+                OnSpeechDetected();
+                return new RecognizeCompletedEventArgs(result, false, false, null);
+            }
             // Nothing said: a file at least as long as the initial silence timeout timed out,
             // a shorter one simply ended. 16-bit mono at 16 kHz is 32000 bytes a second.
             double seconds = (new FileInfo(wave).Length - 44) / 32000.0;
@@ -306,9 +309,7 @@ namespace System.Speech.Recognition {
                     matched = grammar;
                 }
             }
-            if (best == null) return null;
-            OnSpeechDetected();
-            return new RecognitionResult(matched, best);
+            return best == null ? null : new RecognitionResult(matched, best);
         }
 
         /// <summary>The pocketsphinx arguments for one grammar, or null for a grammar with
