@@ -83,6 +83,8 @@ namespace ObtaRa
                     Marshal.Copy(bytes, 0, buffer, bytes.Length);
                     int written;
                     bool ok = WritePrinter(handle, buffer, bytes.Length, out written);
+                    // Read before EndPagePrinter, which would replace the write's error code.
+                    int error = Marshal.GetLastWin32Error();
                     // The page is closed before the result is checked, so a failed write still
                     // ends the page before the job is ended.
                     EndPagePrinter(handle);
@@ -91,7 +93,7 @@ namespace ObtaRa
                     {
                         return "Only " + written + " of " + bytes.Length
                             + " bytes reached the printer (Windows error "
-                            + Marshal.GetLastWin32Error() + ").";
+                            + error + ").";
                     }
                 }
                 finally
