@@ -4,7 +4,7 @@ using Xunit;
 
 namespace ObtaRa.Tests {
     public class RawPrintTests {
-        private static readonly string RawPrint = Programs.Exe("001_ObtaRa", "RawPrint.exe");
+        private static readonly string RawPrint = Programs.Exe("RawPrint", "RawPrint.exe");
 
         [Fact]
         public void PrintsExactlyTheBytesSent() {

@@ -8,7 +8,7 @@ namespace ObtaRa.Tests {
     /// <summary>One class, so the listens run one after another, each inside the program's own
     /// 12 seconds.</summary>
     public class VoiceCaptureTests {
-        private static readonly string VoiceCapture = Programs.Exe("002_ObtaRa", "VoiceCapture.exe");
+        private static readonly string VoiceCapture = Programs.Exe("VoiceCapture", "VoiceCapture.exe");
         private static readonly Dictionary<string, string> NoSoundServer = new Dictionary<string, string> {
             { "PULSE_SERVER", "unix:/nonexistent/pulse" }
         };
