@@ -117,9 +117,8 @@ namespace ObtaRa
             // Raised from the 2,097,152-character default; 16,777,216 base64 characters carry
             // about 12.5 MB of print data.
             json.MaxJsonLength = 16 * 1024 * 1024;
-            var stdout = Console.OpenStandardOutput();
             // No byte order mark, so the first answer line starts with plain JSON.
-            var writer = new StreamWriter(stdout, new UTF8Encoding(false));
+            var writer = new StreamWriter(Console.OpenStandardOutput(), new UTF8Encoding(false));
             // Each answer line must reach the caller at once, since it waits for it before sending
             // more.
             writer.AutoFlush = true;
