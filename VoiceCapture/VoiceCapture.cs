@@ -589,7 +589,7 @@ namespace ObtaRa {
             // Set once a hundred or thousand has been said and never cleared. From then on, digits
             // and pairs are only added, never run together, so "one hundred five five" is refused
             // rather than read as 1055.
-            bool and = false;
+            bool scaled = false;
             List<string> decimals = null;
             foreach (string word in words) {
                 // "and" carries no value, so it is dropped wherever it stands, even after the
@@ -614,7 +614,7 @@ namespace ObtaRa {
                     // price read digit by digit. Once the number reaches three digits, another
                     // digit is refused.
                     if (last == "unit" || last == "teen") {
-                        if (and || current >= 100) return null;
+                        if (scaled || current >= 100) return null;
                         current = current * 10 + small;
                     }
                     else current += small;
@@ -626,7 +626,7 @@ namespace ObtaRa {
                     // "nineteen ninety" is 19 * 100 + 90 = 1990. This is refused past two digits
                     // or after a hundred or thousand.
                     if (last == "unit" || last == "teen" || last == "tens") {
-                        if (and || current >= 100) return null;
+                        if (scaled || current >= 100) return null;
                         current = current * 100 + value;
                     }
                     else current += value;
@@ -637,7 +637,7 @@ namespace ObtaRa {
                     // digits, makes the words no plain number. A bare "hundred" counts as 100.
                     if (last == "hundred" || current >= 100) return null;
                     current = (current == 0 ? 1 : current) * 100;
-                    and = true;
+                    scaled = true;
                     last = "hundred";
                 }
                 else if (word == "thousand") {
@@ -646,7 +646,7 @@ namespace ObtaRa {
                     if (thousands > 0) return null;
                     thousands = (current == 0 ? 1 : current) * 1000;
                     current = 0;
-                    and = true;
+                    scaled = true;
                     last = "thousand";
                 } else {
                     return null;
